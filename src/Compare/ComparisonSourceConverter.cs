@@ -11,7 +11,6 @@ using ZalriLio.SQLCompare.Engine;
 using ZalriLio.Shared.ComparisonInterfaces.SqlServer;
 using ZalriLio.SQLCompare.Engine.Model.DatabaseObjects;
 using ZalriLio.SQLCompare.Engine.ReadFromFolder;
-using ZalriLio.SQLCompare.Engine.ReadFromFolder.Cache;
 using Microsoft.Data.SqlClient;
 using IDatabase = ZalriLio.SQLCompare.Engine.IDatabase;
 

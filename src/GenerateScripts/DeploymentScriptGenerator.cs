@@ -5,7 +5,6 @@ using ZalriLio.Flyway.ComparisonCommandLine.Api;
 using ZalriLio.Flyway.ComparisonCommandLine.Api.Progress;
 using ZalriLio.Flyway.Comparison.SqlServer.Compare;
 using ZalriLio.Flyway.Comparison.SqlServer.CompareWork;
-using ZalriLio.Flyway.Comparison.SqlServer.Manipulation;
 using ZalriLio.Flyway.Comparison.SqlServer.Selection;
 using ZalriLio.SQLCompare.Engine;
 

@@ -11,7 +11,6 @@ using ZalriLio.Shared.ComparisonInterfaces.SqlServer;
 using ZalriLio.SQLCompare.Engine.InvalidObjects;
 using ZalriLio.Flyway.ComparisonCommandLine.Api;
 using ZalriLio.Flyway.ComparisonCommandLine.Api.Progress;
-using ZalriLio.Flyway.ComparisonCommandLine.Extensions;
 using DbConnectionInstructions = ZalriLio.Shared.ComparisonInterfaces.SqlServer.DbConnectionInstructions;
 using InvalidObject = ZalriLio.Flyway.ComparisonCommandLine.Api.InvalidObject;
 using QueryType = ZalriLio.Flyway.ComparisonCommandLine.Api.QueryType;

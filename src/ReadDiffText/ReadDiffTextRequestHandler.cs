@@ -4,7 +4,6 @@ using ZalriLio.Flyway.Comparison.SqlServer.Serialization;
 using ZalriLio.Flyway.ComparisonCommandLine;
 using ZalriLio.Flyway.ComparisonCommandLine.Api;
 using ZalriLio.Flyway.ComparisonCommandLine.Api.Progress;
-using ZalriLio.Flyway.ComparisonCommandLine.Extensions;
 using ZalriLio.SQLCompare.Engine;
 using ZalriLio.SQLDataCompare.Engine;
 using System;

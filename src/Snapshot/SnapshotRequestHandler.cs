@@ -1,4 +1,4 @@
-using ComparisonSettings = ZalriLio.Flyway.Comparison.SqlServer.Compare.Request.ComparisonSettings;
+using ComparisonSettings = ZalriLio.Flyway.Comparison.SqlServer.ComparisonSettings;
 using ZalriLio.Flyway.Comparison.SqlServer.Compare;
 using ZalriLio.Flyway.Comparison.SqlServer.Compare.Request;
 using ZalriLio.Flyway.ComparisonCommandLine;

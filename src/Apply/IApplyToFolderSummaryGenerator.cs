@@ -1,0 +1,11 @@
+using ZalriLio.Flyway.Comparison.SqlServer.CompareWork;
+using ZalriLio.Flyway.Comparison.SqlServer.Selection;
+using ZalriLio.Flyway.ComparisonCommandLine.Api;
+using ZalriLio.SQLCompare.Engine.Deployment;
+
+namespace ZalriLio.Flyway.Comparison.SqlServer.Apply;
+
+internal interface IApplyToFolderSummaryGenerator
+{
+    ComparisonApplySummary GenerateSummary(IWork work, SelectionOutput selectionOutput, StaticDataApplySummary staticDataApplySummary);
+}

@@ -1,0 +1,8 @@
+namespace ZalriLio.Flyway.Comparison.SqlServer.Filters;
+
+public enum FilterType
+{
+    Compare,
+    Empty,
+    Regex
+}

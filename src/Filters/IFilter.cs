@@ -1,0 +1,10 @@
+using ZalriLio.SQLCompare.Engine;
+
+namespace ZalriLio.Flyway.Comparison.SqlServer.Filters;
+
+internal interface IFilter
+{
+    IEnumerable<Difference> FilterDifferences(IEnumerable<Difference> differences);
+
+    FilterMemento CreateMemento();
+}

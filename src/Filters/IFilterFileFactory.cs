@@ -1,0 +1,6 @@
+namespace ZalriLio.Flyway.Comparison.SqlServer.Filters;
+
+internal interface IFilterFileFactory
+{
+    string CreateFilterFileIfNecessary(string? filterFilePath, string workingDirectory);
+}

@@ -1,0 +1,6 @@
+namespace ZalriLio.Flyway.Comparison.SqlServer.Logging;
+
+internal interface ISqlCompareLoggerInitializer
+{
+    void Initialize(string productName);
+}
