@@ -17,7 +17,7 @@ internal sealed class RegexFilter : IFilter
 
     public RegexFilter(IEnumerable<FilterExpression> filterExpressions, bool caseSensitive)
     {
-        var regexOptions = caseSensitive ? RegexOptions.IgnoreCase : RegexOptions.None;
+        var regexOptions = caseSensitive ? RegexOptions.None : RegexOptions.IgnoreCase;
         // Regexes are built once here and reused for every difference. An invalid pattern throws
         // from the Regex constructor at construction time rather than during filtering.
         _filterExpressions = filterExpressions
