@@ -42,7 +42,7 @@ internal sealed class ObjectDetailsRetriever : IObjectDetailsRetriever
     
     private static string GetObjectScript(Difference difference, Options options)
     {
-        var databaseObject = (ITSqlObject)difference.ObjectIn1;
+        var databaseObject = (ITSqlObject)(difference.ObjectIn1 ?? difference.ObjectIn2);
 
         // A null from ToString becomes an empty string.
         return databaseObject.ScriptObject(options).ToString() ?? "";
