@@ -14,11 +14,11 @@ public sealed class DeploymentTests
         return (directory, compared!);
     }
 
-    private static (int ExitCode, JsonNode? Answer) Generate(string directory, string[] changes, string[]? details = null, bool? includeDependencies = null, string? encoding = null)
+    private static (int ExitCode, JsonNode? Answer) Generate(string directory, string[] changes, string[]? details = null, bool? includeDependencies = null, string? encoding = null, string? undo = "undo.sql")
     {
         var (exitCode, answer, _) = ProgramRunner.Run("generate-scripts", new
         {
-            artifactPath = "comparison.zip", changes, objectDetailsChanges = details ?? [], outputScriptPath = "deploy.sql", undoScriptPath = "undo.sql",
+            artifactPath = "comparison.zip", changes, objectDetailsChanges = details ?? [], outputScriptPath = "deploy.sql", undoScriptPath = undo,
             settings = new { includeDependencies, encoding },
         }, directory);
         return (exitCode, answer);
@@ -70,7 +70,7 @@ public sealed class DeploymentTests
 
         Generate(directory, v1, includeDependencies: false, encoding: "utf-16");
         var script = File.ReadAllBytes(Path.Combine(directory, "deploy.sql"));
-        var (exitCode, error) = Generate(directory, v1, encoding: "no-such-encoding");
+        var (exitCode, error) = Generate(directory, v1, encoding: "no-such-encoding", undo: null);
 
         Assert.StartsWith("DROP VIEW [dbo].[v1]", Encoding.Unicode.GetString(script).TrimStart('\uFEFF'));
         Assert.Equal(1, exitCode);

@@ -159,13 +159,13 @@ internal sealed class ComparisonResultCreator : IComparisonResultCreator
 
         var uniqueRowInVersion1Count = summary.DifferenceCount(RowType.UniqueRowInVersion1);
         var uniqueRowInVersion2Count = summary.DifferenceCount(RowType.UniqueRowInVersion2);
-        // With no changed rows: no rows unique to version 1 means SourceOnly, otherwise no rows
-        // unique to version 2 means TargetOnly, and rows unique to both mean Different. For
-        // example, counts (0, 4) give SourceOnly and (3, 0) give TargetOnly.
+        // With no changed rows: no rows unique to version 1 means TargetOnly, otherwise no rows
+        // unique to version 2 means SourceOnly, and rows unique to both mean Different. For
+        // example, counts (0, 4) give TargetOnly and (3, 0) give SourceOnly.
         return (uniqueRowInVersion1Count, uniqueRowInVersion2Count) switch
         {
-            (0, _) => ComparisonDifferenceType.SourceOnly,
-            (_, 0) => ComparisonDifferenceType.TargetOnly,
+            (0, _) => ComparisonDifferenceType.TargetOnly,
+            (_, 0) => ComparisonDifferenceType.SourceOnly,
             _ => ComparisonDifferenceType.Different
         };
     }

@@ -87,6 +87,7 @@ public class Database : IDatabase
         {
             reader.Read(File.ReadAllText(file), Path.GetRelativePath(path, file), new FileInfo(file));
         }
+        reader.Complete();
         ParserMessages = reader.Messages;
         if (information.ServerVersion is { } version)
         {

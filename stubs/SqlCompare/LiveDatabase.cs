@@ -55,6 +55,7 @@ namespace ZalriLio.SQLCompare.Engine
                         .Concat(keys.Count > 0 ? [$"PRIMARY KEY ({string.Join(", ", keys)})"] : [])) + $"{Environment.NewLine})"
                         + (table.First().MemoryOptimized ? " WITH (MEMORY_OPTIMIZED = ON)" : ""), null, null);
                 }
+                reader.Complete();
                 return Query(connection, VersionQuery, r => (new SqlServerVersionInfo(Version.Parse(r.GetString(0)), r.GetByte(1), r.GetInt32(2)), r.IsDBNull(3) ? null : r.GetString(3)),
                     ("@database", instructions.Database)).Single();
             });

@@ -7,6 +7,8 @@ namespace ZalriLio.SQLCompare.Engine;
 
 internal sealed class ScriptReader(List<DatabaseObject> objects)
 {
+    private readonly List<(TSqlStatement Statement, string Text, string? File)> _statements = [];
+
     public List<ParserMessage> Messages { get; } = [];
 
     public void Read(string script, string? file, FileInfo? fileInfo)
@@ -22,8 +24,21 @@ internal sealed class ScriptReader(List<DatabaseObject> objects)
 
         foreach (var statement in ((TSqlScript)fragment).Batches.SelectMany(b => b.Statements))
         {
-            Add(statement, script.Substring(statement.StartOffset, statement.FragmentLength), file);
+            _statements.Add((statement, script.Substring(statement.StartOffset, statement.FragmentLength), file));
         }
+    }
+
+    /// <summary>
+    /// Adds the objects of every script read, then what changes or fills them, whatever the order
+    /// of the files.
+    /// </summary>
+    public void Complete()
+    {
+        foreach (var (statement, text, file) in _statements.OrderBy(s => s.Statement is AlterTableStatement or CreateIndexStatement or InsertStatement))
+        {
+            Add(statement, text, file);
+        }
+        _statements.Clear();
     }
 
     private void Add(TSqlStatement statement, string text, string? file)
