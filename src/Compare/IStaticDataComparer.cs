@@ -7,5 +7,5 @@ namespace ZalriLio.Flyway.Comparison.SqlServer.Compare;
 
 internal interface IStaticDataComparer
 {
-    IComparisonSession Compare(IDatabase source, IDatabase target, SqlServerDataSettings? dataSettings, IReadOnlyCollection<ConfiguredStaticDataTable> staticDataTables);
+    IComparisonSession Compare(IDatabase source, IDatabase target, SqlServerDataSettings dataSettings, IReadOnlyCollection<ConfiguredStaticDataTable> staticDataTables);
 }

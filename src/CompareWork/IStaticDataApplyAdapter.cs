@@ -7,7 +7,7 @@ internal interface IStaticDataApplyAdapter
 {
     StaticDataApplySummary ApplyToFolder(IComparisonSession dataDifferences, IDatabase target);
 
-    StaticDataApplySummary ApplyToDatabase(IComparisonSession dataDifferences, string connectionString, string? token);
+    StaticDataApplySummary ApplyToDatabase(IComparisonSession dataDifferences, string connectionString, string token);
 
     StaticDataApplySummary DryRun(IComparisonSession dataDifferences);
 }

@@ -5,5 +5,5 @@ namespace ZalriLio.Flyway.Comparison.SqlServer.Compare.Request;
 
 internal interface IComparisonOptionsParser
 {
-    Options ParseOptions(SqlServerSchemaSettings? settings);
+    Options ParseOptions(SqlServerSchemaSettings settings);
 }

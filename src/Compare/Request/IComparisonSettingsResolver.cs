@@ -5,5 +5,5 @@ namespace ZalriLio.Flyway.Comparison.SqlServer.Compare.Request;
 
 internal interface IComparisonSettingsResolver
 {
-    ComparisonSettings Resolve(SqlServerComparisonSettings? comparisonSettings, IEnumerable<FilterExpression> excludes, string workingDirectory);
+    ComparisonSettings Resolve(SqlServerComparisonSettings comparisonSettings, IEnumerable<FilterExpression> excludes, string workingDirectory);
 }

@@ -4,5 +4,5 @@ namespace ZalriLio.Flyway.Comparison.SqlServer.Compare.Request;
 
 internal interface IFilterFactory
 {
-    IFilter CreateFilter(string? filterFilePath, string workingDirectory);
+    IFilter CreateFilter(string filterFilePath, string workingDirectory);
 }
