@@ -154,7 +154,7 @@ public sealed class SchemaComparisonTests
     {
         var parser = new ComparisonOptionsParser();
 
-        var defaults = parser.ParseOptions(null);
+        var defaults = parser.ParseOptions(null!);
         var overridden = parser.ParseOptions(new SqlServerSchemaSettings(new SqlServerSchemaBehaviourSettings(
             false, false, false, false, false, false, false, false, false, false, false,
             false, false, false, false, false, false, false, true, false, false, false), null));
