@@ -41,7 +41,7 @@ namespace ZalriLio.SQLDataCompare.Engine.Serializers.ComparisonSession
             var saved = new SavedSession((int)session.Options.MappingOptions, (int)session.Options.ComparisonOptions, (int)session.Options.SqlOptions, session.Options.ProductName,
                 session.TableDifferences.Select(t => new SavedTable(t.TableMapping.Obj1.FullyQualifiedName, t.TableMapping.Obj2?.FullyQualifiedName,
                     t.ResultsStore.Fields.Select(f => new SavedField(f.Field1?.Name, f.Field2?.Name, f.OrdinalInResults1, f.OrdinalInResults2, f.IsKey)).ToList(),
-                    t.ResultsStore.Select(r => new SavedRow(r.Type, ((object?[])r.Values).Select(Save).ToList())).ToList(),
+                    t.ResultsStore.Select(r => new SavedRow(r.Type, ((object?[])r.Values).Select(CellText.Save).ToList())).ToList(),
                     Enum.GetValues<Row.RowType>().ToDictionary(k => k, k => t.ResultsStore.Count(r => r.Type == k)),
                     (int)t.SqlSynchronization)).ToList());
             using var writer = new StreamWriter(store.Write(EntryName), new UTF8Encoding(false));
@@ -60,7 +60,7 @@ namespace ZalriLio.SQLDataCompare.Engine.Serializers.ComparisonSession
                 var obj2 = target.Tables.FirstOrDefault(t => t.FullyQualifiedName == table.Obj2);
                 var fields = table.Fields.Select(f => new ResultsField(obj1.Fields.FirstOrDefault(x => x.Name == f.Field1), obj2?.Fields.FirstOrDefault(x => x.Name == f.Field2),
                     f.OrdinalInResults1, f.OrdinalInResults2, f.IsKey)).ToList();
-                var rows = table.Rows.Select(r => new Row(r.Type, r.Values.Select(Load).ToArray())).ToList();
+                var rows = table.Rows.Select(r => new Row(r.Type, r.Values.Select(CellText.Load).ToArray())).ToList();
                 session.Add(new TableDifference(new TableMapping(obj1, obj2), new DifferencesSummary(table.Counts), new TableResults(fields, rows))
                 {
                     SqlSynchronization = (SqlSynchronization)table.SqlSynchronization,
@@ -68,28 +68,6 @@ namespace ZalriLio.SQLDataCompare.Engine.Serializers.ComparisonSession
             }
             return session;
         }
-
-        /// <summary>
-        /// Values are written as text with a kind prefix: s: a string, x: SQL text, b: binary in
-        /// hex, m: missing; null stays null.
-        /// </summary>
-        private static string? Save(object? value) => value switch
-        {
-            null => null,
-            Missing => "m:",
-            string s => "s:" + s,
-            Blob b => "b:" + Convert.ToHexString(b.Bytes),
-            _ => "x:" + value,
-        };
-
-        private static object? Load(string? value) => value?[..2] switch
-        {
-            null => null,
-            "m:" => Missing.Value,
-            "s:" => value[2..],
-            "b:" => new Blob(Convert.FromHexString(value[2..])),
-            _ => new SqlText(value[2..]),
-        };
 
         private sealed record SavedSession(int MappingOptions, int ComparisonOptions, int SqlOptions, string ProductName, List<SavedTable> Tables);
 

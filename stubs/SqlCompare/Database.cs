@@ -8,6 +8,7 @@ using ZalriLio.SQLCompare.Engine.DatabaseCollaborators;
 using ZalriLio.SQLCompare.Engine.Model.DatabaseObjects;
 using ZalriLio.SQLCompare.Engine.ReadFromFolder;
 using ZalriLio.SQLCompare.Logging.Log;
+using ZalriLio.SQLDataCompare.Engine.ResultsStore;
 
 namespace ZalriLio.SQLCompare.Engine;
 
@@ -135,17 +136,13 @@ public class Database : IDatabase
 
     private sealed record SavedModel(List<SavedObject> Objects, SqlServerVersionInfo Version, string? Collation);
 
-    /// <summary>
-    /// Row values are written as text with a kind prefix: s: a string, x: SQL text, b: binary in
-    /// hex; null stays null.
-    /// </summary>
     private sealed record SavedObject(ObjectType Type, string Name, string? Owner, string Definition, string? File, bool Flag,
         List<string>? Fields, List<string>? PrimaryKey, List<string?[]>? Rows, string? DataFile)
     {
         public static SavedObject From(DatabaseObject o) => o switch
         {
             Table t => new SavedObject(o.ObjectType, o.Name, o.Owner, o.Definition, o.File, t.IsMemoryOptimized,
-                t.Fields.Select(f => f.Name).ToList(), t.PrimaryKey, t.Rows.Select(r => r.Select(Save).ToArray()).ToList(), t.DataFile),
+                t.Fields.Select(f => f.Name).ToList(), t.PrimaryKey, t.Rows.Select(r => r.Select(CellText.Save).ToArray()).ToList(), t.DataFile),
             StoredProcedure p => new SavedObject(o.ObjectType, o.Name, o.Owner, o.Definition, o.File, p.NativelyCompiled, null, null, null, null),
             Function f => new SavedObject(o.ObjectType, o.Name, o.Owner, o.Definition, o.File, f.NativelyCompiled, null, null, null, null),
             _ => new SavedObject(o.ObjectType, o.Name, o.Owner, o.Definition, o.File, false, null, null, null, null),
@@ -157,30 +154,39 @@ public class Database : IDatabase
             {
                 Name = Name, Owner = Owner, Definition = Definition, File = File, IsMemoryOptimized = Flag, DataFile = DataFile,
                 Fields = Fields!.Select(f => new Field(f)).ToList(), PrimaryKey = PrimaryKey!,
-                Rows = Rows!.Select(r => r.Select(Load).ToArray()).ToList(),
+                Rows = Rows!.Select(r => r.Select(CellText.Load).ToArray()).ToList(),
             },
             ObjectType.View => new View { Name = Name, Owner = Owner, Definition = Definition, File = File },
             ObjectType.Procedure => new StoredProcedure { Name = Name, Owner = Owner, Definition = Definition, File = File, NativelyCompiled = Flag },
             ObjectType.Function => new Function { Name = Name, Owner = Owner, Definition = Definition, File = File, NativelyCompiled = Flag },
             _ => new Schema { Name = Name, Definition = Definition, File = File },
         };
-
-        private static string? Save(object? value) => value switch
-        {
-            null => null,
-            string s => "s:" + s,
-            SQLDataCompare.Engine.ResultsStore.Blob b => "b:" + Convert.ToHexString(b.Bytes),
-            _ => "x:" + value,
-        };
-
-        private static object? Load(string? value) => value?[..2] switch
-        {
-            null => null,
-            "s:" => value[2..],
-            "b:" => new SQLDataCompare.Engine.ResultsStore.Blob(Convert.FromHexString(value[2..])),
-            _ => new SqlText(value[2..]),
-        };
     }
+}
+
+/// <summary>
+/// Row values as text with a kind prefix: s: a string, x: SQL text, b: binary in hex, m: missing;
+/// null stays null.
+/// </summary>
+internal static class CellText
+{
+    public static string? Save(object? value) => value switch
+    {
+        null => null,
+        Missing => "m:",
+        string s => "s:" + s,
+        Blob b => "b:" + Convert.ToHexString(b.Bytes),
+        _ => "x:" + value,
+    };
+
+    public static object? Load(string? value) => value?[..2] switch
+    {
+        null => null,
+        "m:" => Missing.Value,
+        "s:" => value[2..],
+        "b:" => new Blob(Convert.FromHexString(value[2..])),
+        _ => new SqlText(value[2..]),
+    };
 }
 
 public static class EmptyDatabase
