@@ -33,6 +33,7 @@ public sealed class Difference : IDifference
 public sealed class Differences : IEnumerable<Difference>
 {
     private readonly List<Difference> _differences = [];
+    private readonly Dictionary<DatabaseObject, IReadOnlyCollection<string>> _referencedNames = [];
 
     internal Differences(Database database1, Database database2, Options options)
     {
@@ -66,7 +67,10 @@ public sealed class Differences : IEnumerable<Difference>
     /// </summary>
     internal IEnumerable<Difference> DependenciesOf(DatabaseObject databaseObject, bool inDatabase1)
     {
-        var names = ScriptReader.ReferencedNames(databaseObject.Definition);
+        if (!_referencedNames.TryGetValue(databaseObject, out var names))
+        {
+            _referencedNames[databaseObject] = names = ScriptReader.ReferencedNames(databaseObject.Definition);
+        }
         return _differences.Where(d => (inDatabase1 ? d.ObjectIn1 : d.ObjectIn2) is { } other && other != databaseObject &&
             (names.Contains(other.FullyQualifiedName) || (other is Schema && other.Name.Equals(databaseObject.Owner, StringComparison.OrdinalIgnoreCase))));
     }

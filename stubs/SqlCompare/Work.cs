@@ -49,12 +49,14 @@ namespace ZalriLio.SQLCompare.Engine.Deployment
         private Differences? _differences;
         private Options _options = Options.None;
         private ScriptDatabaseInformation? _information;
+        private ScriptSynchronizationActions? _actions;
 
         public void BuildFromDifferences(Differences differences, Options options, bool createInitialWorkResult, ScriptDatabaseInformation? scriptDatabaseInformation = null)
         {
             _differences = differences;
             _options = options;
             _information = scriptDatabaseInformation;
+            _actions = null;
         }
 
         /// <summary>
@@ -101,8 +103,12 @@ namespace ZalriLio.SQLCompare.Engine.Deployment
                     $"{d.ObjectIn1!.FullyQualifiedName} is dropped and re-created, so the data it holds is lost"))
                 .ToArray();
 
+        /// <summary>
+        /// Built once, when first asked for after the selection is made, so that checking,
+        /// executing and reporting them see the same actions.
+        /// </summary>
         public ScriptSynchronizationActions ScriptSynchronizationActions =>
-            _information == null ? new ScriptSynchronizationActions([]) : BuildFolderActions(_information);
+            _actions ??= _information == null ? new ScriptSynchronizationActions([]) : BuildFolderActions(_information);
 
         private Differences Differences => _differences ?? throw new InvalidOperationException("The work has not been built");
 
@@ -174,7 +180,7 @@ namespace ZalriLio.SQLCompare.Engine.Deployment
             return script.ToString();
         }
 
-        internal static string DropStatement(DatabaseObject databaseObject) =>
+        private static string DropStatement(DatabaseObject databaseObject) =>
             $"DROP {(databaseObject.ObjectType == ObjectType.Procedure ? "PROCEDURE" : databaseObject.ObjectType.ToString().ToUpperInvariant())} {databaseObject.FullyQualifiedName}";
 
         private ScriptSynchronizationActions BuildFolderActions(ScriptDatabaseInformation information)
@@ -217,7 +223,7 @@ namespace ZalriLio.SQLCompare.Engine.Deployment
                 : $"Cannot change {path} for {databaseObject.FullyQualifiedName}: the file also holds {string.Join(", ", sharing)}");
         }
 
-        internal static string FolderFor(ObjectType objectType) => objectType switch
+        private static string FolderFor(ObjectType objectType) => objectType switch
         {
             ObjectType.Table => "Tables",
             ObjectType.View => "Views",
