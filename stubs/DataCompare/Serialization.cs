@@ -42,7 +42,7 @@ namespace ZalriLio.SQLDataCompare.Engine.Serializers.ComparisonSession
                 session.TableDifferences.Select(t => new SavedTable(t.TableMapping.Obj1.FullyQualifiedName, t.TableMapping.Obj2?.FullyQualifiedName,
                     t.ResultsStore.Fields.Select(f => new SavedField(f.Field1?.Name, f.Field2?.Name, f.OrdinalInResults1, f.OrdinalInResults2, f.IsKey)).ToList(),
                     t.ResultsStore.Select(r => new SavedRow(r.Type, ((object?[])r.Values).Select(CellText.Save).ToList())).ToList(),
-                    Enum.GetValues<Row.RowType>().ToDictionary(k => k, k => t.ResultsStore.Count(r => r.Type == k)),
+                    t.DifferencesSummary.Counts.ToDictionary(),
                     (int)t.SqlSynchronization)).ToList());
             using var writer = new StreamWriter(store.Write(EntryName), new UTF8Encoding(false));
             writer.Write(jsonSerializer.Serialize(saved));

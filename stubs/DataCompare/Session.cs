@@ -84,12 +84,17 @@ namespace ZalriLio.SQLDataCompare.Engine
 
     public sealed class DifferencesSummary(IReadOnlyDictionary<Row.RowType, int> counts)
     {
+        /// <summary>
+        /// The number of compared rows of each kind, whichever rows the results store keeps.
+        /// </summary>
+        public IReadOnlyDictionary<Row.RowType, int> Counts { get; } = counts;
+
         public int DifferenceCount(SummaryRowType rowType) => rowType switch
         {
-            SummaryRowType.UniqueRowInVersion1 => counts.GetValueOrDefault(Row.RowType.Obj1Only),
-            SummaryRowType.UniqueRowInVersion2 => counts.GetValueOrDefault(Row.RowType.Obj2Only),
-            SummaryRowType.UniqueRowInVersionNotEqual => counts.GetValueOrDefault(Row.RowType.Different),
-            _ => counts.GetValueOrDefault(Row.RowType.Obj1Only) + counts.GetValueOrDefault(Row.RowType.Obj2Only) + counts.GetValueOrDefault(Row.RowType.Different),
+            SummaryRowType.UniqueRowInVersion1 => Counts.GetValueOrDefault(Row.RowType.Obj1Only),
+            SummaryRowType.UniqueRowInVersion2 => Counts.GetValueOrDefault(Row.RowType.Obj2Only),
+            SummaryRowType.UniqueRowInVersionNotEqual => Counts.GetValueOrDefault(Row.RowType.Different),
+            _ => Counts.GetValueOrDefault(Row.RowType.Obj1Only) + Counts.GetValueOrDefault(Row.RowType.Obj2Only) + Counts.GetValueOrDefault(Row.RowType.Different),
         };
     }
 

@@ -6,6 +6,7 @@ using System.Text.Json;
 using ZalriLio.Shared.ComparisonInterfaces.SqlServer;
 using ZalriLio.SQLCompare.Engine.DatabaseCollaborators;
 using ZalriLio.SQLCompare.Engine.Model.DatabaseObjects;
+using ZalriLio.SQLCompare.Engine.Model.SqlServerVersioning;
 using ZalriLio.SQLCompare.Engine.ReadFromFolder;
 using ZalriLio.SQLCompare.Logging.Log;
 using ZalriLio.SQLDataCompare.Engine.ResultsStore;
@@ -16,7 +17,7 @@ public interface IDatabase : IDatabaseObjects, IDisposable
 {
     IReadOnlyCollection<ParserMessage> ParserMessages { get; }
 
-    SqlServerVersionInfo SqlServerVersionInfo { get; }
+    SqlVersion SqlServerVersionInfo { get; }
 
     int MajorVersion { get; }
 
@@ -33,11 +34,6 @@ public enum ParserMessageType { Error, Warning }
 
 public sealed record ParserMessage(ParserMessageType Type, int LineNumber, string LineText, FileInfo File, string Message);
 
-public sealed record SqlServerVersionInfo(Version Build, int CompatibilityLevel, int EngineEdition)
-{
-    public static readonly SqlServerVersionInfo Default = new(new Version(16, 0, 0), 160, 3);
-}
-
 public class Database : IDatabase
 {
     public const string DefaultCollation = "SQL_Latin1_General_CP1_CI_AS";
@@ -48,7 +44,7 @@ public class Database : IDatabase
 
     public IReadOnlyCollection<ParserMessage> ParserMessages { get; private set; } = [];
 
-    public SqlServerVersionInfo SqlServerVersionInfo { get; private set; } = SqlServerVersionInfo.Default;
+    public SqlVersion SqlServerVersionInfo { get; private set; } = SqlVersion.Default;
 
     public int MajorVersion => SqlServerVersionInfo.Build.Major;
 
@@ -90,10 +86,7 @@ public class Database : IDatabase
         }
         reader.Complete();
         ParserMessages = reader.Messages;
-        if (information.ServerVersion is { } version)
-        {
-            SqlServerVersionInfo = new SqlServerVersionInfo(version.Build, version.CompatibilityLevel, version.EngineEdition);
-        }
+        SqlServerVersionInfo = information.ServerVersion ?? SqlServerVersionInfo;
         Collation = information.DefaultCollation ?? Collation;
         DatabaseDefaults.CreateDefaultObjects(this);
         Logger.Log("Registration", $"Read {Objects.Count} objects and {ParserMessages.Count} parser messages");
@@ -134,7 +127,7 @@ public class Database : IDatabase
     {
     }
 
-    private sealed record SavedModel(List<SavedObject> Objects, SqlServerVersionInfo Version, string? Collation);
+    private sealed record SavedModel(List<SavedObject> Objects, SqlVersion Version, string? Collation);
 
     private sealed record SavedObject(ObjectType Type, string Name, string? Owner, string Definition, string? File, bool Flag,
         List<string>? Fields, List<string>? PrimaryKey, List<string?[]>? Rows, string? DataFile)

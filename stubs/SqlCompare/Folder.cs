@@ -5,7 +5,14 @@ using ZalriLio.SQLCompare.Engine.Model.SqlServerVersioning;
 
 namespace ZalriLio.SQLCompare.Engine.Model.SqlServerVersioning
 {
-    public sealed record SqlVersion(Version Build, int CompatibilityLevel, int EngineEdition);
+    /// <summary>
+    /// Version data of a server: its build, the database's compatibility level and the engine
+    /// edition.
+    /// </summary>
+    public sealed record SqlVersion(Version Build, int CompatibilityLevel, int EngineEdition)
+    {
+        public static readonly SqlVersion Default = new(new Version(16, 0, 0), 160, 3);
+    }
 }
 
 namespace ZalriLio.SQLCompare.Engine.ReadFromFolder

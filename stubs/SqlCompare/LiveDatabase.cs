@@ -4,6 +4,7 @@ using System.Data.Common;
 using System.Globalization;
 using System.Text;
 using ZalriLio.Shared.ComparisonInterfaces.SqlServer;
+using ZalriLio.SQLCompare.Engine.Model.SqlServerVersioning;
 using ZalriLio.SQLCompare.Logging.Log;
 using ZalriLio.SQLDataCompare.Engine.ResultsStore;
 
@@ -35,19 +36,19 @@ namespace ZalriLio.SQLCompare.Engine
         /// Adds the database's schemas, modules and tables (as CREATE TABLE text) to the reader's
         /// model and returns its version data.
         /// </summary>
-        public static (SqlServerVersionInfo, string?) Read(DbConnectionInstructions instructions, ScriptReader reader) =>
+        public static (SqlVersion, string?) Read(DbConnectionInstructions instructions, ScriptReader reader) =>
             Run(instructions, connection =>
             {
                 foreach (var schema in Query(connection, SchemasQuery, r => r.GetString(0)))
                 {
-                    reader.Read($"CREATE SCHEMA [{schema.Replace("]", "]]")}]", null, null);
+                    reader.Read($"CREATE SCHEMA {Quote(schema)}", null, null);
                 }
                 foreach (var module in Query(connection, ModulesQuery, r => r.GetString(0)))
                 {
                     reader.Read(module, null, null);
                 }
-                var columns = Query(connection, ColumnsQuery, r => (Table: $"[{r.GetString(0).Replace("]", "]]")}].[{r.GetString(1).Replace("]", "]]")}]",
-                    MemoryOptimized: r.GetBoolean(2), Column: ColumnText(r), Key: r.GetBoolean(9) ? $"[{r.GetString(3).Replace("]", "]]")}]" : null));
+                var columns = Query(connection, ColumnsQuery, r => (Table: $"{Quote(r.GetString(0))}.{Quote(r.GetString(1))}",
+                    MemoryOptimized: r.GetBoolean(2), Column: ColumnText(r), Key: r.GetBoolean(9) ? Quote(r.GetString(3)) : null));
                 foreach (var table in columns.GroupBy(c => c.Table))
                 {
                     var keys = table.Where(c => c.Key != null).Select(c => c.Key).ToList();
@@ -56,13 +57,13 @@ namespace ZalriLio.SQLCompare.Engine
                         + (table.First().MemoryOptimized ? " WITH (MEMORY_OPTIMIZED = ON)" : ""), null, null);
                 }
                 reader.Complete();
-                return Query(connection, VersionQuery, r => (new SqlServerVersionInfo(Version.Parse(r.GetString(0)), r.GetByte(1), r.GetInt32(2)), r.IsDBNull(3) ? null : r.GetString(3)),
+                return Query(connection, VersionQuery, r => (new SqlVersion(Version.Parse(r.GetString(0)), r.GetByte(1), r.GetInt32(2)), r.IsDBNull(3) ? null : r.GetString(3)),
                     ("@database", instructions.Database)).Single();
             });
 
         public static List<object?[]> ReadRows(DbConnectionInstructions instructions, Table table) =>
             Run(instructions, connection => Query(connection,
-                $"SELECT {string.Join(", ", table.Fields.Select(f => $"[{f.Name.Replace("]", "]]")}]"))} FROM [{table.Owner!.Replace("]", "]]")}].[{table.Name.Replace("]", "]]")}]",
+                $"SELECT {string.Join(", ", table.Fields.Select(f => Quote(f.Name)))} FROM {Quote(table.Owner!)}.{Quote(table.Name)}",
                 r => Enumerable.Range(0, r.FieldCount).Select(i => ValueOf(r.GetValue(i))).ToArray()));
 
         public static T Run<T>(DbConnectionInstructions instructions, Func<DbConnection, T> read)
@@ -113,8 +114,10 @@ namespace ZalriLio.SQLCompare.Engine
                 "datetime2" or "time" or "datetimeoffset" => $"({r.GetByte(7)})",
                 _ => "",
             };
-            return $"[{r.GetString(3).Replace("]", "]]")}] [{type}]{size} {(r.GetBoolean(8) ? "NULL" : "NOT NULL")}";
+            return $"{Quote(r.GetString(3))} [{type}]{size} {(r.GetBoolean(8) ? "NULL" : "NOT NULL")}";
         }
+
+        private static string Quote(string name) => $"[{name.Replace("]", "]]")}]";
 
         private static object? ValueOf(object value) => value switch
         {
