@@ -70,12 +70,11 @@ public sealed class DeploymentTests
 
         Generate(directory, v1, includeDependencies: false, encoding: "utf-16");
         var script = File.ReadAllBytes(Path.Combine(directory, "deploy.sql"));
-        var (exitCode, error) = Generate(directory, v1, encoding: "no-such-encoding", undo: null);
+        var (exitCode, error) = Generate(directory, v1, encoding: "no-such-encoding");
 
         Assert.StartsWith("DROP VIEW [dbo].[v1]", Encoding.Unicode.GetString(script).TrimStart('\uFEFF'));
         Assert.Equal(1, exitCode);
-        Assert.Equal(nameof(ComparisonError.Codes.UnexpectedError), (string)error!["code"]!);
-        Assert.Equal(nameof(ComparisonError.Codes.InvalidConfiguration), (string)error["innerError"]!["code"]!);
+        Assert.Equal(nameof(ComparisonError.Codes.InvalidConfiguration), (string)error!["code"]!);
     }
 
     [Fact]

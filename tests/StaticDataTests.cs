@@ -90,8 +90,10 @@ public sealed class StaticDataTests
         Assert.Equal(ComparisonOptions.None, defaults.ComparisonOptions);
         Assert.True(defaults.SqlOptions.HasFlag(SqlOptions.DisableForeignKeys));
         Assert.True(defaults.SqlOptions.HasFlag(SqlOptions.SchemaIncludePermissions));
+        Assert.True(defaults.SqlOptions.HasFlag(SqlOptions.DataIncludeComments));
         Assert.Equal(ComparisonOptions.IgnoreTrailingWhitespace, overridden.ComparisonOptions);
         Assert.False(overridden.SqlOptions.HasFlag(SqlOptions.DisableForeignKeys));
+        Assert.True(overridden.SqlOptions.HasFlag(SqlOptions.DataIncludeComments));
     }
 
     [Fact]

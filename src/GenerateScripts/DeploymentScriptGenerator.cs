@@ -56,7 +56,7 @@ internal sealed class DeploymentScriptGenerator : IDeploymentScriptGenerator
         progress.Report("Generating deployment script", 80);
 
         // Comparison and selection failures above propagate unwrapped. The InvalidConfiguration
-        // exception from WriteScript is caught here as well and rewrapped as UnexpectedError.
+        // exception from WriteScript and cancellation pass through with their own codes.
         try
         {
             var work = workFactory.FromComparison(differences, schemaOptions);
@@ -67,7 +67,7 @@ internal sealed class DeploymentScriptGenerator : IDeploymentScriptGenerator
 
             return deploymentDetailsSummaryGenerator.GenerateDeploymentDetailsSummary(differences, work, selectionOutput, staticDataResult);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not ComparisonException and not OperationCanceledException)
         {
             logger.LogVerbose(ex.Message + Environment.NewLine + ex.StackTrace);
             throw new ComparisonException(ComparisonError.Codes.UnexpectedError, ex.Message, ex);
@@ -105,11 +105,11 @@ internal sealed class DeploymentScriptGenerator : IDeploymentScriptGenerator
 
             return deploymentDetailsSummaryGenerator.GenerateDeploymentDetailsSummary(differences, work, selectionOutput, staticDataGenerateScriptsResult);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not ComparisonException and not OperationCanceledException)
         {
             logger.LogVerbose(ex.Message + Environment.NewLine + ex.StackTrace);
             // Undo failures carry their own code, so callers can tell them apart from deploy
-            // failures.
+            // failures; a configuration error and cancellation keep theirs.
             throw new ComparisonException(ComparisonError.Codes.UndoScriptGenerationFailed, ex.Message, ex);
         }
     }

@@ -30,21 +30,21 @@ internal sealed class GenerateScriptsRequestHandler(
         // for undo, 2 for object details.
         var parallelProgress = progress.Partition(from: 30, to: 80).Parallel(3);
         
-        Task<DeploymentDetailsSummary> deploymentScriptTask = Task.Run(() =>
+        Task<DeploymentDetailsSummary> deploymentScriptTask = Task.Run(async () =>
         {
-            // Each task deserializes the artifact itself and disposes what it gets when that task
-            // ends, so no artifact instance is passed between tasks.
+            // Each task deserializes the artifact itself and disposes what it gets once its
+            // generation has finished, so no artifact instance is passed between tasks.
             using var comparisonArtifact = artifactSerializer.Deserialize(artifactPath, workingDirectory);
             
-            return deploymentScriptGenerator.GenerateForSelectedDifferences(
+            return await deploymentScriptGenerator.GenerateForSelectedDifferences(
                 comparisonArtifact, changes, outputScriptPath, workingDirectory, settings, parallelProgress[0], cancellationToken);
         }, cancellationToken);
 
-        Task<DeploymentDetailsSummary> undoScriptTask = Task.Run(() =>
+        Task<DeploymentDetailsSummary> undoScriptTask = Task.Run(async () =>
         {
             using var comparisonArtifact = artifactSerializer.Deserialize(artifactPath, workingDirectory);
             
-            return deploymentScriptGenerator.GenerateUndoForSelectedDifferences(
+            return await deploymentScriptGenerator.GenerateUndoForSelectedDifferences(
                 comparisonArtifact, changes, undoScriptPath, workingDirectory, settings, parallelProgress[1], cancellationToken);
         }, cancellationToken);
 

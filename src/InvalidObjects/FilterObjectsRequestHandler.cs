@@ -206,8 +206,8 @@ internal sealed class FilterObjectsRequestHandler : IRequestHandler<ComparisonRe
 
     private static string GenerateExcludeExpression(ObjectToFilter objectToFilter)
     {
-        // Names go into the expression unescaped. For example schema dbo and name v1 give
-        // ((@SCHEMA = 'dbo') AND (@NAME = 'v1')).
-        return $"((@SCHEMA = '{objectToFilter.SchemaName}') AND (@NAME = '{objectToFilter.ObjectName}'))";
+        // Quotes in names are doubled inside the quoted strings. For example schema dbo and name v1
+        // give ((@SCHEMA = 'dbo') AND (@NAME = 'v1')).
+        return $"((@SCHEMA = '{objectToFilter.SchemaName.Replace("'", "''")}') AND (@NAME = '{objectToFilter.ObjectName.Replace("'", "''")}'))";
     }
 }

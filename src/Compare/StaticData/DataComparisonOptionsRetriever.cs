@@ -21,7 +21,7 @@ internal sealed class DataComparisonOptionsRetriever : IDataComparisonOptionsRet
             { SqlOptions.DisableKeysIndexesUniques, settings => settings.DropPrimaryKeysIndexesAndUniqueConstraints },
             { SqlOptions.DisableDataModificationTriggers, settings => settings.DisableDmlTriggers },
             { SqlOptions.DisableDatabaseSchemaModificationTriggers, settings => settings.DisableDdlTriggers },
-            { SqlOptions.DataIncludeComments, settings => settings.DontIncludeCommentsInScript },
+            { SqlOptions.DataIncludeComments, settings => !settings.DontIncludeCommentsInScript },
             { SqlOptions.ReseedIdentityColumns, settings => settings.ReseedIdentityColumns },
             { SqlOptions.UnsafeSkipFkIntegrityChecks, settings => settings.SkipIntegrityChecksForForeignKeys },
             { SqlOptions.TransportClrDataTypesAsBinary, settings => settings.TransportClrDataTypesAsBinary },
