@@ -50,6 +50,7 @@ namespace ZalriLio.SQLCompare.Engine.Deployment
         private Options _options = Options.None;
         private ScriptDatabaseInformation? _information;
         private ScriptSynchronizationActions? _actions;
+        private ExecutionBlock? _block;
 
         public void BuildFromDifferences(Differences differences, Options options, bool createInitialWorkResult, ScriptDatabaseInformation? scriptDatabaseInformation = null)
         {
@@ -57,6 +58,7 @@ namespace ZalriLio.SQLCompare.Engine.Deployment
             _options = options;
             _information = scriptDatabaseInformation;
             _actions = null;
+            _block = null;
         }
 
         /// <summary>
@@ -88,7 +90,10 @@ namespace ZalriLio.SQLCompare.Engine.Deployment
             }
         }
 
-        public IExecutionBlock ExecutionBlock => new ExecutionBlock(BuildScript());
+        /// <summary>
+        /// Built once, like the folder actions, so its stream and its encoding come from one script.
+        /// </summary>
+        public IExecutionBlock ExecutionBlock => _block ??= new ExecutionBlock(BuildScript());
 
         public IReadOnlyCollection<IDeploymentMessage> Messages =>
             Drops.Select(d => (IDeploymentMessage)new DeploymentMessage(WarningSeverity.Medium, "Drop", d.ObjectIn2, $"{d.ObjectIn2!.FullyQualifiedName} will be dropped"))
@@ -195,7 +200,7 @@ namespace ZalriLio.SQLCompare.Engine.Deployment
             {
                 actions.Add(create.ObjectIn2 == null
                     ? CreateAction(folder, create.ObjectIn1!)
-                    : FileAction(folder, create.ObjectIn2, create.ObjectIn1!.Definition.Trim() + Environment.NewLine + "GO" + Environment.NewLine));
+                    : FileAction(folder, create.ObjectIn2, FileContent(create.ObjectIn1!)));
             }
             if (actions.Count > 0)
             {
@@ -208,9 +213,12 @@ namespace ZalriLio.SQLCompare.Engine.Deployment
         {
             var path = Path.Combine(folder, FolderFor(databaseObject.ObjectType),
                 (databaseObject.Owner == null ? "" : databaseObject.Owner + ".") + databaseObject.Name + ".sql");
-            return new ScriptSynchronizationAction(path, databaseObject.Definition.Trim() + Environment.NewLine + "GO" + Environment.NewLine,
+            return new ScriptSynchronizationAction(path, FileContent(databaseObject),
                 File.Exists(path) ? $"Cannot create {path} for {databaseObject.FullyQualifiedName}: the file exists" : null);
         }
+
+        private static string FileContent(DatabaseObject databaseObject) =>
+            databaseObject.Definition.Trim() + Environment.NewLine + "GO" + Environment.NewLine;
 
         /// <summary>
         /// Overwrites (content given) or deletes (null) the file of an object of the second model.
