@@ -37,12 +37,12 @@ internal sealed class FilterObjectsRequestHandler : IRequestHandler<ComparisonRe
     {
         try
         {
-            var (filterObjectsRequest, filterFilePath) = request;
+            var (filterObjectsRequest, workingDirectory) = request;
             var (objectsToFilter, comparisonSettings) = filterObjectsRequest;
 
             var filterFileAbsolutePath = _filterFileFactory.CreateFilterFileIfNecessary(
                 comparisonSettings.Sqlserver?.FilterFile,
-                filterFilePath);
+                workingDirectory);
 
             var xmlDocument = new XmlDocument();
 

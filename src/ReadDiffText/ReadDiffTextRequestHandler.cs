@@ -42,14 +42,14 @@ internal sealed class ReadDiffTextRequestHandler : IRequestHandler<ComparisonReq
 
     public Task<IReadOnlyCollection<ComparisonDifference>> HandleRequest(ComparisonRequest<ReadDiffTextRequest> request, CancellationToken cancellationToken)
     {
-        var (readDiffTextRequest, filterFilePath) = request;
+        var (readDiffTextRequest, workingDirectory) = request;
         var (comparisonArtifactReference, selectedObjectIds, includeObjectDependencies) = readDiffTextRequest;
 
         // Read artifact
         _progress.Report("Reading comparison artifact", 10);
         // Read before the try block, so a failed read leaves nothing to dispose; every later
         // failure still disposes the artifact.
-        var comparisonArtifact = _artifactSerializer.Deserialize(comparisonArtifactReference, filterFilePath);
+        var comparisonArtifact = _artifactSerializer.Deserialize(comparisonArtifactReference, workingDirectory);
 
         try
         {

@@ -19,8 +19,8 @@ internal sealed class ReadResultRequestHandler : IRequestHandler<ComparisonReque
     /// </summary>
     public Task<ReadResultResponse<object>> HandleRequest(ComparisonRequest<ReadResultRequest> request, CancellationToken cancellationToken)
     {
-        var (startComparisonRequest, projectId) = request;
-        var artifactResult = _artifactSerializer.DeserializeResult(startComparisonRequest.Artifact, projectId);
+        var (readResultRequest, workingDirectory) = request;
+        var artifactResult = _artifactSerializer.DeserializeResult(readResultRequest.Artifact, workingDirectory);
         return Task.FromResult(new ReadResultResponse<object>(artifactResult.ComparisonResult, artifactResult.UserData));
     }
 }
