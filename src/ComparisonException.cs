@@ -3,8 +3,8 @@ using ZalriLio.Flyway.ComparisonCommandLine.Api;
 namespace ZalriLio.Flyway.Comparison.SqlServer;
 
 /// <summary>
-/// Carries a ComparisonError code; a code of 0 makes RequestExceptionHandler report it to
-/// telemetry.
+/// Carries a ComparisonError code; the code UnknownError makes RequestExceptionHandler report it
+/// to telemetry.
 /// </summary>
 internal class ComparisonException : Exception
 {

@@ -9,9 +9,9 @@ internal sealed class RequestExceptionHandler(IExceptionReporter exceptionReport
 {
     public ComparisonError HandleException(Exception exception)
     {
-        // Only ComparisonExceptions with a non-zero code count as expected failures; everything
-        // else, code 0 included, is reported to telemetry.
-        if (exception is not ComparisonException comparisonException || comparisonException.Code == 0)
+        // Only ComparisonExceptions with a code other than UnknownError count as expected failures;
+        // everything else, UnknownError included, is reported to telemetry.
+        if (exception is not ComparisonException comparisonException || comparisonException.Code == ComparisonError.Codes.UnknownError)
         {
             exceptionReporter.ReportUnhandledError(exception);
         }

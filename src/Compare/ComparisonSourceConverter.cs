@@ -3,6 +3,7 @@ using System.Data.Common;
 using System.IO.Abstractions;
 using System.Text;
 using ZalriLio.ConnectionStringConverter;
+using ZalriLio.Flyway.Comparison.SqlServer.Compare.Request;
 using ZalriLio.Flyway.Comparison.SqlServer.ConnectionInstructions;
 using ZalriLio.Flyway.Comparison.SqlServer.Snapshot;
 using ZalriLio.Flyway.ComparisonCommandLine;
@@ -53,7 +54,7 @@ internal sealed class ComparisonSourceConverter : IComparisonSourceConverter
     {
         var connectionString = connectionStringConverter.FromJdbcConnection(databaseSource);
         // Null when the JDBC properties carry no accessToken entry.
-        var accessToken = databaseSource.JdbcProperties.GetValueOrDefault("accessToken");
+        var accessToken = databaseSource.JdbcProperties.GetValueOrDefault(SqlServerJdbcPropertyNames.AccessToken);
         
         var database = new Database();
         var connectionStringBuilder = new SqlConnectionStringBuilder(connectionString);

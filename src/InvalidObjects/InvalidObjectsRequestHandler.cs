@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Data.SqlClient;
 using ZalriLio.Flyway.Comparison.SqlServer.Compare;
+using ZalriLio.Flyway.Comparison.SqlServer.Compare.Request;
 using ZalriLio.Flyway.Comparison.SqlServer.ConnectionInstructions;
 using ZalriLio.Flyway.ComparisonCommandLine;
 using ZalriLio.Shared.ComparisonInterfaces.SqlServer;
@@ -49,7 +50,7 @@ internal sealed class InvalidObjectsRequestHandler : IRequestHandler<ComparisonR
             var connectionString = _connectionStringConverter.FromJdbcConnection(databaseSource);
             // An access token, if there is one, is put on every connection; without one,
             // AccessToken stays null and the connection string's own authentication is used.
-            var token = databaseSource.JdbcProperties.GetValueOrDefault("accessToken");
+            var token = databaseSource.JdbcProperties.GetValueOrDefault(SqlServerJdbcPropertyNames.AccessToken);
             var builder = new SqlConnectionStringBuilder(connectionString);
             var connectionInstructions = new DbConnectionInstructions(
                 builder.InitialCatalog, 
