@@ -37,13 +37,13 @@ internal sealed class SqlServerConnectionStringConverter : ISqlServerConnectionS
 		}
 		// Throws with every collected conversion error joined into one message when neither form
 		// produced a result.
-		var adoAdoConnection = adoConversion.ResultOrThrow(CreateError);
-		var connectConversion = _adoToString.ToConnectionString(adoAdoConnection);
-		var connect = connectConversion.ResultOrThrow(CreateError);
+		var adoConnection = adoConversion.ResultOrThrow(CreateError);
+		var connectionStringConversion = _adoToString.ToConnectionString(adoConnection);
+		var connectionString = connectionStringConversion.ResultOrThrow(CreateError);
 		// Errors that did not stop the conversion are only logged, and only after both steps
 		// succeeded.
-		LogResults(adoConversion.Errors, connectConversion.Errors);
-		return connect;
+		LogResults(adoConversion.Errors, connectionStringConversion.Errors);
+		return connectionString;
 	}
 
 	private ConversionResult<AdoSqlServer> TryFromJdbcConnection(DatabaseSource source)

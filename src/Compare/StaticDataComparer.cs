@@ -112,11 +112,11 @@ internal sealed class StaticDataComparer : IStaticDataComparer
             
             foreach (var fieldMapping in tableMapping.FieldMappings)
             {
-                var key = (tableMapping.Obj2 ?? tableMapping.Obj1)!;
+                var table = (tableMapping.Obj2 ?? tableMapping.Obj1)!;
                 var field = fieldMapping.Obj2 ?? fieldMapping.Obj1;
                 // Columns are included by default and dropped only when listed for that table; the
                 // name comes from the target field when present.
-                fieldMapping.Include = !excludedColumnLookup.Contains($"[{key.Owner}].[{key.Name}].[{field!.Name}]");
+                fieldMapping.Include = !excludedColumnLookup.Contains($"[{table.Owner}].[{table.Name}].[{field!.Name}]");
             }
         }
     }

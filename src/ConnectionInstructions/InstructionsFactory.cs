@@ -17,19 +17,19 @@ namespace ZalriLio.Flyway.Comparison.SqlServer.ConnectionInstructions
         /// </summary>
         public static DbConnectionInstructions FromConnectionString(string connectionString)
         {
-            var dcsb = new SqlConnectionStringBuilder { ConnectionString = connectionString };
+            var connectionStringBuilder = new SqlConnectionStringBuilder { ConnectionString = connectionString };
             var instructions = new DbConnectionInstructions(
-                dcsb.InitialCatalog,
+                connectionStringBuilder.InitialCatalog,
                 db =>
                 {
                     // Both keywords are written so the built string names the requested database
                     // whichever alias the input used.
-                    dcsb.Add("Database", db);
-                    dcsb.Add("Initial Catalog", db);
-                    return new SqlConnection(dcsb.ConnectionString);
+                    connectionStringBuilder.Add("Database", db);
+                    connectionStringBuilder.Add("Initial Catalog", db);
+                    return new SqlConnection(connectionStringBuilder.ConnectionString);
                 },
                 new SqlServerLogRecorder(),
-                dcsb.DataSource);
+                connectionStringBuilder.DataSource);
             return instructions;
         }
     }

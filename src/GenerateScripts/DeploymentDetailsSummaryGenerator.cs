@@ -26,18 +26,18 @@ internal sealed class DeploymentDetailsSummaryGenerator : IDeploymentDetailsSumm
 
     public DeploymentDetailsSummary GenerateDeploymentDetailsSummary(IEnumerable<Difference> differences, IWork work, SelectionOutput selectionOutput, StaticDataGenerateScriptsResult staticDataGenerateScriptsResult)
     {
-        // The third element of the static-data result is not used here. Printable messages become
-        // warnings, and execution messages become errors.
-        var (printable, execution, _) = staticDataGenerateScriptsResult;
+        // The static-data result's execution block is not used here. Its messages become warnings,
+        // and its warnings become errors.
+        var (staticDataMessages, staticDataWarnings, _) = staticDataGenerateScriptsResult;
 
         ComparisonWarning[] warnings = work.Messages.Select(FormatMessage)
-            .Concat(printable.Select(FormatMessage))
+            .Concat(staticDataMessages.Select(FormatMessage))
             .ToArray();
 
-        // The engine's Warnings collection is reported as errors here, together with static-data
-        // execution messages and the transaction check.
+        // The engine's Warnings collection is reported as errors here, together with the static-data
+        // warnings and the transaction check.
         ComparisonWarning[] errors = work.Warnings.Select(FormatMessage)
-            .Concat(execution.Select(FormatMessage))
+            .Concat(staticDataWarnings.Select(FormatMessage))
             .Concat(GetTransactionIncompatibleWarnings(differences))
             .ToArray();
 

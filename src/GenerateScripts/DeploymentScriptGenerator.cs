@@ -121,10 +121,10 @@ internal sealed class DeploymentScriptGenerator : IDeploymentScriptGenerator
     /// </summary>
     private static Options GetSchemaOptions(ComparisonArtifact artifact, bool? includeDependencies)
     {
-        var volatileOptions = artifact.ComparisonSettings.Options;
-        return includeDependencies ?? volatileOptions.IsOptionSet(Options.IncludeDependencies.ToString())
-            ? volatileOptions.Plus(Options.IncludeDependencies)
-            : volatileOptions.Except(Options.IncludeDependencies);
+        var savedOptions = artifact.ComparisonSettings.Options;
+        return includeDependencies ?? savedOptions.IsOptionSet(Options.IncludeDependencies.ToString())
+            ? savedOptions.Plus(Options.IncludeDependencies)
+            : savedOptions.Except(Options.IncludeDependencies);
     }
 
     private async Task WriteScript(ZalriLio.SQLCompare.Engine.Deployment.IWork work, IExecutionBlock? staticDataExecutionBlock, string? outputScriptPath, string workingDirectory,

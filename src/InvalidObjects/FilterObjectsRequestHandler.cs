@@ -108,8 +108,8 @@ internal sealed class FilterObjectsRequestHandler : IRequestHandler<ComparisonRe
     private void WriteUpdatedDocumentToDisk(XmlDocument xmlDocument, string filterFileAbsolutePath)
     {
         // File.Create truncates the existing file, so the document replaces the whole file.
-        using var xmlWriter = _fileSystem.File.Create(filterFileAbsolutePath);
-        xmlDocument.Save(xmlWriter);
+        using var fileStream = _fileSystem.File.Create(filterFileAbsolutePath);
+        xmlDocument.Save(fileStream);
     }
 
     private (bool Success, string? FailureMessage) UpdateExistingObjectTypeNode(XmlDocument xmlDocument, XmlNode objectTypeNode, ObjectToFilter objectToFilter)
