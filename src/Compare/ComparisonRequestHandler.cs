@@ -98,7 +98,7 @@ internal sealed class ComparisonRequestHandler : IRequestHandler<ComparisonReque
         {
             _comparisonSourceConverter.Convert(compareRequest.Source, details.Options, workingDirectory),
             _comparisonSourceConverter.Convert(compareRequest.Target, details.Options, workingDirectory)
-        }.ToArray();
+        };
         return Task.WhenAll(comparisonTasks);
     }
 

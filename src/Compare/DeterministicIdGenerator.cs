@@ -16,7 +16,7 @@ internal static class DeterministicIdGenerator
         // The type name comes from whichever side exists, so an added, removed or changed object
         // of one kind shares the prefix.
         return EncodeIdString(
-            ((object?)difference.ObjectIn1 ?? difference.ObjectIn2)?.GetType().Name,
+            (difference.ObjectIn1 ?? difference.ObjectIn2)?.GetType().Name,
             difference.ObjectIn1?.FullyQualifiedName,
             difference.ObjectIn2?.FullyQualifiedName);
     }

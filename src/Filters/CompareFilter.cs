@@ -62,7 +62,7 @@ internal sealed class CompareFilter(DifferenceFilter differenceFilter) : IFilter
                 builder.Append(", ");
             }
             builder.Append("EncodedFilter = ");
-            builder.Append((object?) EncodedFilter);
+            builder.Append(EncodedFilter);
             
             return true;
         }

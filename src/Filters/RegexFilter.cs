@@ -1,7 +1,6 @@
 using System.Text.RegularExpressions;
 using ZalriLio.Flyway.ComparisonCommandLine.Api;
 using ZalriLio.Shared.ComparisonInterfaces;
-using ZalriLio.Shared.ComparisonInterfaces.TSql;
 using ZalriLio.SQLCompare.Engine;
 
 namespace ZalriLio.Flyway.Comparison.SqlServer.Filters;
@@ -98,7 +97,7 @@ internal sealed class RegexFilter : IFilter
     /// </summary>
     private static string? GetObjectSchema(Difference difference)
     {
-        return ((ITSqlObject?)difference.ObjectIn1)?.Owner ?? ((ITSqlObject?)difference.ObjectIn2)?.Owner;
+        return difference.ObjectIn1?.Owner ?? difference.ObjectIn2?.Owner;
     }
 
     /// <summary>
@@ -107,7 +106,7 @@ internal sealed class RegexFilter : IFilter
     /// </summary>
     private static string GetObjectName(Difference difference)
     {
-        return ((ITSqlObject?)difference.ObjectIn1)?.Name ?? ((ITSqlObject)difference.ObjectIn2).Name;
+        return difference.ObjectIn1?.Name ?? difference.ObjectIn2.Name;
     }
 
     private sealed record ExcludePattern(Regex ObjectTypePattern, Regex SchemaPattern, Regex NamePattern);

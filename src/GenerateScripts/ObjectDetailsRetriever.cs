@@ -2,7 +2,6 @@ using ZalriLio.Flyway.ComparisonCommandLine.Api;
 using ZalriLio.SQLCompare.Engine;
 using ZalriLio.SQLCompare.Engine.Deployment;
 using ZalriLio.Shared.ComparisonInterfaces;
-using ZalriLio.Shared.ComparisonInterfaces.TSql;
 
 namespace ZalriLio.Flyway.Comparison.SqlServer.GenerateScripts;
 
@@ -23,7 +22,7 @@ internal sealed class ObjectDetailsRetriever : IObjectDetailsRetriever
     private static string GetFullyQualifiedName(Difference difference)
     {
         // The name comes from ObjectIn1 when present, otherwise from ObjectIn2.
-        var databaseObject = (ITSqlObject)(difference.ObjectIn1 ?? difference.ObjectIn2);
+        var databaseObject = difference.ObjectIn1 ?? difference.ObjectIn2;
         
         return databaseObject.FullyQualifiedName;
     }
@@ -42,7 +41,7 @@ internal sealed class ObjectDetailsRetriever : IObjectDetailsRetriever
     
     private static string GetObjectScript(Difference difference, Options options)
     {
-        var databaseObject = (ITSqlObject)(difference.ObjectIn1 ?? difference.ObjectIn2);
+        var databaseObject = difference.ObjectIn1 ?? difference.ObjectIn2;
 
         // A null from ToString becomes an empty string.
         return databaseObject.ScriptObject(options).ToString() ?? "";
